@@ -1,0 +1,9 @@
+namespace ManagedOverlayLib
+{
+	/// <summary>
+	/// Empty class; no members are declared here.
+	/// </summary>
+	public class Blitter
+	{
+	}
+}
