@@ -45,60 +45,53 @@ internal partial class Module1
     [FixedAddressValueType]
     internal static unsafe delegate*<void>* __onexitend_app_domain;
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void ReportModuleLoadFailure(string message, Exception innerException);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void ReportNestedFailure(Exception innerException, Exception nestedException);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void RegisterUnloadHandler(EventHandler handler);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void _cexit();
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* _encode_pointer(void* ptr);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe sbyte* GetStringData(NativeStandard.bu* str);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("oleaut32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int VariantCopy(tagVARIANT* dest, tagVARIANT* src);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("oleaut32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe char* SysAllocStringByteLen(sbyte* psz, uint len);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("oleaut32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe uint SysStringByteLen(char* bstr);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void DeleteCriticalSection(_RTL_CRITICAL_SECTION* criticalSection);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void delete(void* ptr);
+    /// <summary>
+    /// Frees a native object that was allocated with Marshal.AllocHGlobal.
+    /// </summary>
+    public static unsafe void delete(void* ptr)
+    {
+        Marshal.FreeHGlobal((IntPtr)ptr);
+    }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasDllMainReason()
@@ -805,5 +798,84 @@ internal partial class Module1
     {
         // The sentry's status flag is the byte at offset 4; any non-zero value counts as ok.
         return *(byte*)((IntPtr)(void*)pThis + 4) != 0;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool SupportAvailable(Overlay.OverlayManager* pThis)
+    {
+        return OverlayDevice.SupportsOverlay;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool IsInitialized(Overlay.OverlayManager* pThis)
+    {
+        return pThis->surface != null;
+    }
+
+    /// <summary>
+    /// Releases any surface held, then keeps the first format, in the enum's order, that the
+    /// device accepts at this size; when it accepts none, the device's HRESULT is raised.
+    /// </summary>
+    internal unsafe static void Reset(Overlay.OverlayManager* pThis, int width, int height)
+    {
+        OverlayManager_RestoreState(pThis);
+        int hr = 0;
+        for (Overlay.PixelFormat format = Overlay.PixelFormat.R8G8B8; format <= Overlay.PixelFormat.YUY2; format++)
+        {
+            hr = OverlayDevice.CreateSurface(width, height, format, &pThis->surface);
+            if (hr >= 0)
+            {
+                pThis->width = width;
+                pThis->height = height;
+                pThis->format = format;
+                return;
+            }
+        }
+        xv(hr);
+    }
+
+    internal unsafe static void ShowOverlay(Overlay.OverlayManager* pThis, [MarshalAs(UnmanagedType.U1)] bool show)
+    {
+        int hr = OverlayDevice.ShowSurface(pThis->surface, show);
+        if (hr < 0)
+        {
+            xv(hr);
+        }
+    }
+
+    /// <summary>
+    /// Without a surface there is no format, and -1 is returned.
+    /// </summary>
+    internal unsafe static Overlay.PixelFormat PixelFormat(Overlay.OverlayManager* pThis)
+    {
+        return IsInitialized(pThis) ? pThis->format : (Overlay.PixelFormat)(-1);
+    }
+
+    internal unsafe static int Width(Overlay.OverlayManager* pThis)
+    {
+        return pThis->width;
+    }
+
+    internal unsafe static int Height(Overlay.OverlayManager* pThis)
+    {
+        return pThis->height;
+    }
+
+    /// <summary>
+    /// Restores the display: the overlay is hidden and its surface released.
+    /// </summary>
+    internal unsafe static void OverlayManager_RestoreState(Overlay.OverlayManager* pThis)
+    {
+        if (pThis->surface != null)
+        {
+            OverlayDevice.ShowSurface(pThis->surface, false);
+            OverlayDevice.ReleaseSurface(pThis->surface);
+            pThis->surface = null;
+        }
+    }
+
+    internal unsafe static void aba(Overlay.OverlayManager* pThis)
+    {
+        OverlayManager_RestoreState(pThis);
     }
 }

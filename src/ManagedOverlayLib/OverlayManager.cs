@@ -6,6 +6,14 @@ namespace ManagedOverlayLib
     public unsafe class OverlayManager : IDisposable
     {
         /// <summary>
+        /// Creates the native manager, with no surface yet; Dispose frees it.
+        /// </summary>
+        public OverlayManager()
+        {
+            impl_ = (Overlay.OverlayManager*)Marshal.AllocHGlobal(sizeof(Overlay.OverlayManager));
+            *impl_ = default;
+        }
+        /// <summary>
         /// Same teardown as Dispose(true): restore, free, then clear impl_ so repeat calls do
         /// nothing.
         /// </summary>
