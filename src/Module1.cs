@@ -834,8 +834,15 @@ internal partial class Module1
         xv(hr);
     }
 
+    /// <summary>
+    /// Showing first hands the surface to the rendering callback, if one is set, to draw on.
+    /// </summary>
     internal unsafe static void ShowOverlay(Overlay.OverlayManager* pThis, [MarshalAs(UnmanagedType.U1)] bool show)
     {
+        if (show && pThis->renderingCallback != null && pThis->surface != null)
+        {
+            pThis->renderingCallback((IntPtr)pThis->surface, IntPtr.Zero);
+        }
         int hr = OverlayDevice.ShowSurface(pThis->surface, show);
         if (hr < 0)
         {
@@ -849,6 +856,11 @@ internal partial class Module1
     internal unsafe static Overlay.PixelFormat PixelFormat(Overlay.OverlayManager* pThis)
     {
         return IsInitialized(pThis) ? pThis->format : (Overlay.PixelFormat)(-1);
+    }
+
+    internal unsafe static void SetRenderingCallback(Overlay.OverlayManager* pThis, IntPtr callback)
+    {
+        pThis->renderingCallback = (delegate* unmanaged[Cdecl]<IntPtr, IntPtr, void>)callback;
     }
 
     internal unsafe static int Width(Overlay.OverlayManager* pThis)

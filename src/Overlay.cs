@@ -33,7 +33,7 @@ namespace Overlay
 
     /// <summary>
     /// The native overlay manager; its member functions are in Module1. surface is the overlay
-    /// device's surface, null when none is held.
+    /// device's surface, null when none is held; renderingCallback draws on it, null when none.
     /// </summary>
     internal unsafe struct OverlayManager
     {
@@ -41,5 +41,6 @@ namespace Overlay
         internal int width;
         internal int height;
         internal PixelFormat format;
+        internal delegate* unmanaged[Cdecl]<IntPtr, IntPtr, void> renderingCallback;
     }
 }

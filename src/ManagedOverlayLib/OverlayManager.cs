@@ -100,6 +100,7 @@ namespace ManagedOverlayLib
             set
             {
                 RenderingCallback_ = value;
+                Module1.SetRenderingCallback(impl_, value == null ? IntPtr.Zero : Marshal.GetFunctionPointerForDelegate(value));
             }
         }
         private RenderingDelegate RenderingCallback_;

@@ -70,6 +70,36 @@ namespace ManagedOverlayLib.Tests
         }
 
         [Fact]
+        public void ShowOverlayDrawsThroughTheRenderingCallbackFirst()
+        {
+            using var manager = new OverlayManager();
+            manager.Reset(4, 2);
+            int calls = 0;
+            IntPtr seenUserData = -1;
+            manager.RenderingCallback = (surface, userData) =>
+            {
+                calls++;
+                seenUserData = userData;
+                for (int i = 0; i < 4 * 2 * 3; i++)
+                {
+                    ((byte*)surface)[i] = (byte)(i + 1);
+                }
+            };
+            manager.ShowOverlay();
+            Assert.Equal(1, calls);
+            Assert.Equal(IntPtr.Zero, seenUserData);
+            for (int i = 0; i < 4 * 2 * 3; i++)
+            {
+                Assert.Equal((byte)(i + 1), OverlayDevice.ShownSurface[i]);
+            }
+
+            manager.ShowOverlay(false);
+            manager.RenderingCallback = null;
+            manager.ShowOverlay();
+            Assert.Equal(1, calls);
+        }
+
+        [Fact]
         public void DisposeRestoresTheDisplayOnce()
         {
             int surfaces = OverlayDevice.SurfaceCount;
