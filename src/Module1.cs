@@ -16,22 +16,22 @@ internal partial class Module1
     internal static int exitGuard;
 
     [FixedAddressValueType]
-    internal static b.Progress.State shutdownState;
+    internal static CrtImplementationDetails.Progress.State shutdownState;
 
     [FixedAddressValueType]
     internal static bool callbackActive;
 
     [FixedAddressValueType]
-    internal static b.Progress.State startupState;
+    internal static CrtImplementationDetails.Progress.State startupState;
 
     [FixedAddressValueType]
     internal static int callbackRegistered;
 
     [FixedAddressValueType]
-    internal static b.Progress.State initState;
+    internal static CrtImplementationDetails.Progress.State initState;
 
     [FixedAddressValueType]
-    internal static b.Progress.State loadState;
+    internal static CrtImplementationDetails.Progress.State loadState;
 
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
@@ -191,9 +191,9 @@ internal partial class Module1
     internal static bool NeedsAtexitInit()
     {
         int result;
-        // Atexit setup is needed when vt holds and kv is unset, or vu holds, kx is unset and
-        // native startup has not begun.
-        if ((vt() && !kv) || (vu() && !kx && __native_startup_state == __enative_startup_state.uninitialized))
+        // Atexit setup is needed when HasPerProcess holds and perProcessInitialized is unset, or
+        // HasNative holds, nativeInitialized is unset and native startup has not begun.
+        if ((HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && __native_startup_state == __enative_startup_state.uninitialized))
         {
             result = 1;
         }
@@ -207,7 +207,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsInitialized()
     {
-        return kw;
+        return initialized;
     }
 
     internal static void ResetCallbackRegistered()
@@ -227,32 +227,32 @@ internal partial class Module1
 
     internal static void ResetInitState()
     {
-        initState = b.Progress.State.NOT_STARTED;
+        initState = CrtImplementationDetails.Progress.State.NOT_STARTED;
     }
 
     internal static void ResetStartupState()
     {
-        startupState = b.Progress.State.NOT_STARTED;
+        startupState = CrtImplementationDetails.Progress.State.NOT_STARTED;
     }
 
     internal static void ResetLoadState()
     {
-        loadState = b.Progress.State.NOT_STARTED;
+        loadState = CrtImplementationDetails.Progress.State.NOT_STARTED;
     }
 
     internal static void ResetShutdownState()
     {
-        shutdownState = b.Progress.State.NOT_STARTED;
+        shutdownState = CrtImplementationDetails.Progress.State.NOT_STARTED;
     }
 
-    internal unsafe static void ReportAppDomainLoadFailure(b.LanguageSupport* pThis)
+    internal unsafe static void ReportAppDomainLoadFailure(CrtImplementationDetails.LanguageSupport* pThis)
     {
         SetHandleMessage((NativeHandle*)pThis, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        vx();
+        InitializeDefaultAppDomain();
     }
 
     [DebuggerStepThrough]
-    internal unsafe static void ReportUnloadRegistrationFailure(b.LanguageSupport* pThis)
+    internal unsafe static void ReportUnloadRegistrationFailure(CrtImplementationDetails.LanguageSupport* pThis)
     {
         SetHandleMessage((NativeHandle*)pThis, "The C++ module failed to load during registration for the unload events.\n");
         RegisterUnloadHandler(new EventHandler(OnAppDomainUnload));
@@ -265,19 +265,20 @@ internal partial class Module1
 
     /// <summary>
     /// Runs the exit callbacks, then clears the startup flags; _cexit and the state reset happen
-    /// only when lg is set, and lg is cleared so they run once.
+    /// only when nativeStartedByModule is set, and nativeStartedByModule is cleared so they run
+    /// once.
     /// </summary>
     internal unsafe static int OnProcessExit(void* cookie)
     {
         _exit_callback();
-        kv = false;
-        if (lg)
+        perProcessInitialized = false;
+        if (nativeStartedByModule)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.uninitialized;
-            lg = false;
+            nativeStartedByModule = false;
         }
-        kx = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -290,30 +291,30 @@ internal partial class Module1
         // nothing runs.
         if (callbackRegistered != 0 && Interlocked.Exchange(ref exitGuard, 1) == 0)
         {
-            // ky counts live module references; the one that brings it to zero also runs wo after
-            // the app exit callbacks.
-            bool isFinalReference = Interlocked.Decrement(ref ky) == 0;
+            // moduleReferenceCount counts live module references; the one that brings it to zero
+            // also runs UninitializeModule after the app exit callbacks.
+            bool isFinalReference = Interlocked.Decrement(ref moduleReferenceCount) == 0;
             _app_exit_callback();
             if (isFinalReference)
             {
-                wo();
+                UninitializeModule();
             }
         }
     }
 
     [DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal unsafe static void ReleaseAndNotify(b.LanguageSupport* pThis, Exception innerException)
+    internal unsafe static void ReleaseAndNotify(CrtImplementationDetails.LanguageSupport* pThis, Exception innerException)
     {
         try
         {
             // Decrement and exit callbacks run in a try so a second exception is reported together
             // with the first, not lost.
-            bool isFinalReference = Interlocked.Decrement(ref ky) == 0;
+            bool isFinalReference = Interlocked.Decrement(ref moduleReferenceCount) == 0;
             RunAppExitCallback();
             if (isFinalReference)
             {
-                wo();
+                UninitializeModule();
             }
         }
         catch (Exception ex)
@@ -328,10 +329,10 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal unsafe static void InitializeNativeModule(b.LanguageSupport* pThis)
+    internal unsafe static void InitializeNativeModule(CrtImplementationDetails.LanguageSupport* pThis)
     {
-        // increased records whether ky was bumped, so the catch blocks only undo an increment that
-        // actually happened.
+        // increased records whether moduleReferenceCount was bumped, so the catch blocks only
+        // undo an increment that actually happened.
         bool increased = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
@@ -347,10 +348,10 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref ky);
+                Interlocked.Increment(ref moduleReferenceCount);
                 increased = true;
             }
-            wl(pThis);
+            InitializeModule(pThis);
         }
         catch (Exception ex)
         {
@@ -372,13 +373,13 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static b.LanguageSupport* AttachNativeHandle(b.LanguageSupport* pThis)
+    internal unsafe static CrtImplementationDetails.LanguageSupport* AttachNativeHandle(CrtImplementationDetails.LanguageSupport* pThis)
     {
         AllocHandle((NativeHandle*)pThis);
         return pThis;
     }
 
-    internal unsafe static void ReleaseNativeHandle(b.LanguageSupport* pThis)
+    internal unsafe static void ReleaseNativeHandle(CrtImplementationDetails.LanguageSupport* pThis)
     {
         FreeHandle((NativeHandle*)pThis);
     }
@@ -420,20 +421,20 @@ internal partial class Module1
 
     internal unsafe static void RegisterAtexitAppDomain()
     {
-        _atexit_m_appdomain(&xd);
+        _atexit_m_appdomain(&AppDomainExitFunction);
     }
 
     [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool TryInitAtexit()
     {
-        // wy is attempted only when wz reports not ready; the result of a second wz check decides
-        // success.
-        if (!wz())
+        // InitializeExitListLock is attempted only when IsExitListLockInitialized reports not
+        // ready; the result of a second IsExitListLockInitialized check decides success.
+        if (!IsExitListLockInitialized())
         {
-            wy();
+            InitializeExitListLock();
         }
-        return wz();
+        return IsExitListLockInitialized();
     }
 
     [DebuggerStepThrough]
@@ -448,9 +449,9 @@ internal partial class Module1
             IntPtr intPtr = Marshal.AllocHGlobal(128);
             // The pointer is stored encoded; begin and end start equal, meaning the exit list is
             // empty.
-            ln = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
-            lo = ln;
-            lm = 32U;
+            __onexitbegin_m = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size_m = 32U;
             result = 1;
         }
         return result;
@@ -476,7 +477,7 @@ internal partial class Module1
     internal unsafe static void ResetValueHolder(ExitListHandle* pThis, object obj)
     {
         *(int*)pThis = 0;
-        xl(pThis, obj);
+        SetValueHolder(pThis, obj);
     }
 
     [DebuggerStepThrough]
@@ -495,7 +496,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static ModuleHandle GetThisModuleHandle()
     {
-        return typeof(b.ThisModule).Module.ModuleHandle;
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     }
 
     [DebuggerStepThrough]
@@ -573,7 +574,7 @@ internal partial class Module1
         if (*(int*)src != 0 && ptr == null)
         {
             // This value is the HRESULT E_OUTOFMEMORY.
-            xv(-2147024882);
+            AtlThrow(-2147024882);
         }
         return pThis;
     }
@@ -605,7 +606,7 @@ internal partial class Module1
         {
             *(short*)pThis = 10;
             *(int*)((IntPtr)(void*)pThis + 8) = num;
-            xv(num);
+            AtlThrow(num);
         }
         return pThis;
     }
@@ -622,7 +623,7 @@ internal partial class Module1
         {
             *(short*)pThis = 10;
             *(int*)((IntPtr)(void*)pThis + 8) = num;
-            xv(num);
+            AtlThrow(num);
         }
     }
 
@@ -661,7 +662,7 @@ internal partial class Module1
 
     internal unsafe static void RegisterAtexitClassFactories()
     {
-        _atexit_m(&zt);
+        _atexit_m(&ClassFactoriesExitFunction);
     }
 
     [SpecialName]
@@ -831,7 +832,7 @@ internal partial class Module1
                 return;
             }
         }
-        xv(hr);
+        AtlThrow(hr);
     }
 
     /// <summary>
@@ -846,7 +847,7 @@ internal partial class Module1
         int hr = OverlayDevice.ShowSurface(pThis->surface, show);
         if (hr < 0)
         {
-            xv(hr);
+            AtlThrow(hr);
         }
     }
 

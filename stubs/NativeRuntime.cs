@@ -6,7 +6,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace b
+namespace CrtImplementationDetails
 {
     internal static class Progress
     {
@@ -91,54 +91,54 @@ internal partial class Module1
     internal static uint __native_dllmain_reason = uint.MaxValue;
     internal static uint __native_vcclrit_reason = uint.MaxValue;
     internal static __enative_startup_state __native_startup_state;
-    internal static bool kv;
-    internal static bool kw;
-    internal static bool kx;
-    internal static bool lg;
+    internal static bool perProcessInitialized;
+    internal static bool initialized;
+    internal static bool nativeInitialized;
+    internal static bool nativeStartedByModule;
     // Live module references.
-    internal static int ky;
-    internal static unsafe delegate*<void>* ln;
-    internal static unsafe delegate*<void>* lo;
-    internal static uint lm;
+    internal static int moduleReferenceCount;
+    internal static unsafe delegate*<void>* __onexitbegin_m;
+    internal static unsafe delegate*<void>* __onexitend_m;
+    internal static uint __exit_list_size_m;
 
     // A C# assembly has no native image, so neither native start-up path applies.
-    internal static bool vt() => false;
+    internal static bool HasPerProcess() => false;
 
-    internal static bool vu() => false;
+    internal static bool HasNative() => false;
 
     // There is only one application domain: nothing to initialize.
-    internal static void vx() { }
+    internal static void InitializeDefaultAppDomain() { }
 
-    internal unsafe static void wl(b.LanguageSupport* pThis) => kw = true;
+    internal unsafe static void InitializeModule(CrtImplementationDetails.LanguageSupport* pThis) => initialized = true;
 
-    internal static void wo() => kw = false;
+    internal static void UninitializeModule() => initialized = false;
 
     // The exit-list lock is an object whose GC handle sits in exitListHandle.
-    internal unsafe static void wy()
+    internal unsafe static void InitializeExitListLock()
     {
         fixed (ExitListHandle* handle = &exitListHandle) ResetValueHolder(handle, new object());
     }
 
-    internal unsafe static bool wz()
+    internal unsafe static bool IsExitListLockInitialized()
     {
         fixed (ExitListHandle* handle = &exitListHandle) return GetValueHolder(handle) != null;
     }
 
-    internal unsafe static void xl(ExitListHandle* pThis, object obj)
+    internal unsafe static void SetValueHolder(ExitListHandle* pThis, object obj)
     {
         *(int*)pThis = (int)GCHandle.ToIntPtr(GCHandle.Alloc(obj));
     }
 
     // Raises a failing HRESULT as an exception.
-    internal static void xv(int hr) => Marshal.ThrowExceptionForHR(hr);
+    internal static void AtlThrow(int hr) => Marshal.ThrowExceptionForHR(hr);
 
-    internal static void xd() { }
+    internal static void AppDomainExitFunction() { }
 
-    internal static void zt() { }
+    internal static void ClassFactoriesExitFunction() { }
 
     internal unsafe static int _atexit_m(delegate*<void> func)
     {
-        *lo++ = func;
+        *__onexitend_m++ = func;
         return 0;
     }
 
@@ -151,7 +151,7 @@ internal partial class Module1
     // Exit functions run in the reverse order of their registration.
     internal unsafe static void _exit_callback()
     {
-        while (lo > ln) (*--lo)();
+        while (__onexitend_m > __onexitbegin_m) (*--__onexitend_m)();
     }
 
     internal unsafe static void _app_exit_callback()
