@@ -67,7 +67,7 @@ internal partial class Module1
 
     [DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte* GetStringData(NativeStandard.bu* str);
+    public static extern unsafe sbyte* GetStringData(NativeStandard.basic_string* str);
 
     [DllImport("oleaut32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
@@ -690,12 +690,12 @@ internal partial class Module1
     internal unsafe static sbyte* GetLogicErrorMessage(NativeStandard.logic_error* pThis)
     {
         // The message string object starts 12 bytes into the exception object.
-        return GetStringData((NativeStandard.bu*)((IntPtr)(void*)pThis + 12));
+        return GetStringData((NativeStandard.basic_string*)((IntPtr)(void*)pThis + 12));
     }
 
     internal unsafe static sbyte* GetRuntimeErrorMessage(NativeStandard.runtime_error* pThis)
     {
-        return GetStringData((NativeStandard.bu*)((IntPtr)(void*)pThis + 12));
+        return GetStringData((NativeStandard.basic_string*)((IntPtr)(void*)pThis + 12));
     }
 
     /// <summary>
@@ -779,9 +779,9 @@ internal partial class Module1
 
     internal unsafe static void* DisposeOverlayManager(Overlay.OverlayManager* pThis, uint isDeleting)
     {
-        aba(pThis);
+        DestroyOverlayManager(pThis);
         // Bit 0 of isDeleting selects whether memory is freed after teardown; with it clear only
-        // aba runs, as for an object not allocated on its own.
+        // DestroyOverlayManager runs, as for an object not allocated on its own.
         if ((isDeleting & 1U) != 0U)
         {
             delete((void*)pThis);
@@ -789,13 +789,13 @@ internal partial class Module1
         return (void*)pThis;
     }
 
-    internal unsafe static void DeleteDwHandle(NativeStandard.dw* pThis)
+    internal unsafe static void DeleteOwnedPointer(NativeStandard.owning_pointer* pThis)
     {
         delete((void*)*(int*)pThis);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool IsSentryOk(NativeStandard.dr.sentry* pThis)
+    internal unsafe static bool IsSentryOk(NativeStandard.stream.sentry* pThis)
     {
         // The sentry's status flag is the byte at offset 4; any non-zero value counts as ok.
         return *(byte*)((IntPtr)(void*)pThis + 4) != 0;
@@ -887,7 +887,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void aba(Overlay.OverlayManager* pThis)
+    internal unsafe static void DestroyOverlayManager(Overlay.OverlayManager* pThis)
     {
         OverlayManager_RestoreState(pThis);
     }

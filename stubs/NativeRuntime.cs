@@ -65,7 +65,7 @@ namespace NativeStandard
 {
     /// <summary>A string object.</summary>
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct bu { }
+    internal struct basic_string { }
 
     /// <summary>The message string starts at offset 12.</summary>
     [StructLayout(LayoutKind.Sequential, Size = 36)]
@@ -75,9 +75,9 @@ namespace NativeStandard
     internal struct runtime_error { }
 
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct dw { }
+    internal struct owning_pointer { }
 
-    internal struct dr
+    internal struct stream
     {
         /// <summary>The status flag is the byte at offset 4.</summary>
         [StructLayout(LayoutKind.Sequential, Size = 8)]
