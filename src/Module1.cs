@@ -96,44 +96,26 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasDllMainReason()
     {
-        int result;
         // uint.MaxValue marks "no reason recorded".
-        if (__native_dllmain_reason == uint.MaxValue)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return (byte)result != 0;
+        return __native_dllmain_reason != uint.MaxValue;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsDllMainAttach()
     {
-        return (byte)((__native_dllmain_reason == 1) ? 1 : 0) != 0;
+        return __native_dllmain_reason == 1;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsDllMainDetach()
     {
-        return (byte)((__native_dllmain_reason == 0) ? 1 : 0) != 0;
+        return __native_dllmain_reason == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasVcclritReason()
     {
-        int result;
-        if (__native_vcclrit_reason == uint.MaxValue)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return (byte)result != 0;
+        return __native_vcclrit_reason != uint.MaxValue;
     }
 
     /// <summary>
@@ -143,42 +125,15 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsNativeShutdownPending()
     {
-        int result;
         if (__native_dllmain_reason == uint.MaxValue)
         {
-            result = 0;
+            return true;
         }
-        else
-        {
-            result = 1;
-        }
-        if ((byte)result == 0)
+        if (__native_vcclrit_reason != uint.MaxValue)
         {
             return true;
         }
-        int result2;
-        if (__native_vcclrit_reason == uint.MaxValue)
-        {
-            result2 = 0;
-        }
-        else
-        {
-            result2 = 1;
-        }
-        if ((byte)result2 != 0)
-        {
-            return true;
-        }
-        int result3;
-        if ((byte)((__native_dllmain_reason == 1) ? 1 : 0) == 0 && (byte)((__native_dllmain_reason == 0) ? 1 : 0) == 0)
-        {
-            result3 = 1;
-        }
-        else
-        {
-            result3 = 0;
-        }
-        return (byte)result3 != 0;
+        return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
     }
 
     internal unsafe static int NullCookieCallback(void* cookie)
@@ -190,18 +145,9 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsAtexitInit()
     {
-        int result;
         // Atexit setup is needed when HasPerProcess holds and perProcessInitialized is unset, or
         // HasNative holds, nativeInitialized is unset and native startup has not begun.
-        if ((HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && __native_startup_state == __enative_startup_state.uninitialized))
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-        return (byte)result != 0;
+        return (HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && __native_startup_state == __enative_startup_state.uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -440,9 +386,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (TryInitAtexit() == flag)
+        if (TryInitAtexit())
         {
             // 128 bytes hold 32 entries of 4-byte function pointers, matching the list size of 32
             // set below.
@@ -460,8 +405,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (TryInitAtexit() == flag)
+        if (TryInitAtexit())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
             __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
@@ -592,7 +536,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool IsBstrEmpty(ATL.CComBSTR* pThis)
     {
-        return (byte)((*(int*)pThis == 0) ? 1 : 0) != 0;
+        return *(int*)pThis == 0;
     }
 
     [SpecialName]
@@ -784,9 +728,9 @@ internal partial class Module1
         // DestroyOverlayManager runs, as for an object not allocated on its own.
         if ((isDeleting & 1U) != 0U)
         {
-            delete((void*)pThis);
+            delete(pThis);
         }
-        return (void*)pThis;
+        return pThis;
     }
 
     internal unsafe static void DeleteOwnedPointer(NativeStandard.owning_pointer* pThis)
