@@ -19,11 +19,11 @@ namespace ManagedOverlayLib
         /// </summary>
         private void Delete()
         {
-            Overlay.OverlayManager* __nativeThis = impl_;
-            if (__nativeThis != null)
+            Overlay.OverlayManager* nativeThis = impl_;
+            if (nativeThis != null)
             {
-                Module1.OverlayManager_RestoreState(__nativeThis);
-                Module1.delete((void*)__nativeThis);
+                Module1.OverlayManager_RestoreState(nativeThis);
+                Module1.delete(nativeThis);
             }
             impl_ = null;
         }
@@ -63,8 +63,7 @@ namespace ManagedOverlayLib
         {
             get
             {
-                Overlay.PixelFormat __ret = Module1.PixelFormat(impl_);
-                switch (__ret)
+                switch (Module1.PixelFormat(impl_))
                 {
                     case Overlay.PixelFormat.R8G8B8: return ManagedOverlayLib.PixelFormat.R8G8B8;
                     case Overlay.PixelFormat.R5G6B5: return ManagedOverlayLib.PixelFormat.R5G6B5;
@@ -95,32 +94,32 @@ namespace ManagedOverlayLib
         {
             get
             {
-                return RenderingCallback_;
+                return renderingCallback;
             }
             set
             {
-                RenderingCallback_ = value;
+                renderingCallback = value;
                 Module1.SetRenderingCallback(impl_, value == null ? IntPtr.Zero : Marshal.GetFunctionPointerForDelegate(value));
             }
         }
-        private RenderingDelegate RenderingCallback_;
+        private RenderingDelegate renderingCallback;
         private Overlay.OverlayManager* impl_;
         /// <summary>
         /// Only the true path releases the native object; a call with false leaves it allocated.
         /// </summary>
-        protected virtual void Dispose([MarshalAsAttribute(UnmanagedType.U1)] bool __disposing)
+        protected virtual void Dispose([MarshalAsAttribute(UnmanagedType.U1)] bool disposing)
         {
-            if (!__disposing)
+            if (!disposing)
             {
                 return;
             }
             // Restore native state before freeing, because the object cannot be used after delete.
             // Clearing impl_ afterwards makes a second Dispose skip the native calls.
-            Overlay.OverlayManager* __nativeThis = impl_;
-            if (__nativeThis != null)
+            Overlay.OverlayManager* nativeThis = impl_;
+            if (nativeThis != null)
             {
-                Module1.OverlayManager_RestoreState(__nativeThis);
-                Module1.delete((void*)__nativeThis);
+                Module1.OverlayManager_RestoreState(nativeThis);
+                Module1.delete(nativeThis);
             }
             impl_ = null;
         }
